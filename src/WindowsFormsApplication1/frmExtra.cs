@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using CommonLibrary;
 using NORREMEX.ExtraBackup.Common;
-using NORREMEX.ExtraBackup.Common.Translator;
+using static NORREMEX.ExtraBackup.Common.Translator;
 using NORREMEX.ExtraBackup.Service;
 using NORREMEX.ExtraBackup.Service.Properties;
 using System.IO;

@@ -226,7 +226,7 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
         }
         static public void SetNotFoundStatus(NotFoundResponce responce)
         {
-            if (responce.Status == NotFoundStatus.NewName)
+            if (responce.Status == NotFoundWaitStatus.NewName)
             {
                 newBackupFileName = responce.NewFileName;
             }

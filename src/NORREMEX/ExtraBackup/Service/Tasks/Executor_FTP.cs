@@ -3,8 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using NORREMEX.ExtraBackup.Common;
-using NORREMEX.ExtraBackup.Common.Translator;
+using static NORREMEX.ExtraBackup.Common.Translator;
 using NORREMEX.ExtraBackup.Service.DataBase;
+using FilesDataBaseDataSetTableAdapters = NORREMEX.ExtraBackup.Service.DataBase.FilesDataBaseDataSetTableAdapters;
 using EnterpriseDT.Net.Ftp;
 
 namespace NORREMEX.ExtraBackup.Service.Tasks

@@ -2,8 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using NORREMEX.ExtraBackup.Common;
-using NORREMEX.ExtraBackup.Common.Translator;
+using static NORREMEX.ExtraBackup.Common.Translator;
 using NORREMEX.ExtraBackup.Service.DataBase;
+using FilesDataBaseDataSetTableAdapters = NORREMEX.ExtraBackup.Service.DataBase.FilesDataBaseDataSetTableAdapters;
 
 namespace NORREMEX.ExtraBackup.Service.Tasks
 {

@@ -507,7 +507,7 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                     }
                     bool skipMemory = false;
                     bool canMemory = false;
-                    if (UnzipStatus == UnZipWaitStatus.Unset || UnzipStatus == UnZipWaitStatus.SkipAll)
+                    if (UnzipStatus == UnZipWaitStatus.Waiting || UnzipStatus == UnZipWaitStatus.SkipAll)
                     {
                         string existsFile = unzipFileName + Path.DirectorySeparatorChar + Path.GetFileName(fileInfo.FileName);
 

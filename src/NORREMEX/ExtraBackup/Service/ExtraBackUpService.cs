@@ -43,6 +43,12 @@ namespace NORREMEX.ExtraBackup.Service
                 clients.Add(client);
         }
 
+        public void Unsubscribe(IExtraBackUpClient client)
+        {
+            lock (clients)
+                clients.Remove(client);
+        }
+
         public List<FileData> GetBackUpFiles(long taskID)
         {
             return DB_Files.GetBackUpFiles(taskID);

@@ -7,6 +7,7 @@ using System.Threading;
 using NORREMEX.ExtraBackup.Common;
 using NORREMEX.ExtraBackup.Service;
 using NORREMEX.ExtraBackup.Service.DataBase;
+using WindowsFormsApplication1;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -17,6 +18,7 @@ namespace ExtraBackup.Tests
     static class TestEnv
     {
         private static long nextID = DateTime.Now.Ticks % 1000000000;
+        private static readonly Lazy<frmExtra> tray = new Lazy<frmExtra>(() => new frmExtra());
 
         static TestEnv()
         {
@@ -26,6 +28,12 @@ namespace ExtraBackup.Tests
             if (!setup.ApplicationBase.EndsWith("/"))
                 setup.ApplicationBase += "/";
             DB_Util.Init();
+        }
+
+        /// <summary>The tray form, subscribed to the service's events, drives and folder changes.</summary>
+        public static frmExtra Tray
+        {
+            get { return tray.Value; }
         }
 
         public static string NewFolder()

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using NORREMEX.ExtraBackup.Common;
 using NORREMEX.ExtraBackup.Service.DataBase;
 
@@ -8,7 +9,7 @@ namespace NORREMEX.ExtraBackup.Service
     {
         private static readonly object sync = new object();
 
-        /// <summary>Každá zapsaná událost; sender je NotifyInfo.</summary>
+        /// <summary>Každá zapsaná událost; sender je NotifyInfo. Ovládací prvek ji dostane ve svém vlákně.</summary>
         public static event EventHandler LogMessage;
 
         /// <summary>
@@ -32,7 +33,19 @@ namespace NORREMEX.ExtraBackup.Service
                 Console.WriteLine("{0:dd.MM.yyyy HH:mm:ss} [{1}] {2}: {3}", info.DateCreated, info.TaskID, info.Event, info.Message);
             }
 
-            LogMessage?.Invoke(info, EventArgs.Empty);
+            EventHandler handlers = LogMessage;
+            if (handlers != null)
+            {
+                // Formulář dostane událost ve svém vlákně, jinak by se jeho bubliny nevykreslily.
+                foreach (EventHandler handler in handlers.GetInvocationList())
+                {
+                    ISynchronizeInvoke control = handler.Target as ISynchronizeInvoke;
+                    if (control != null && control.InvokeRequired)
+                        control.BeginInvoke(handler, new object[] { info, EventArgs.Empty });
+                    else
+                        handler(info, EventArgs.Empty);
+                }
+            }
             ExtraBackUpService.FireEvent(info);
         }
     }

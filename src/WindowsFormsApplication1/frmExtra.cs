@@ -611,6 +611,8 @@ namespace WindowsFormsApplication1
         {
             if (disposing && components != null)
             {
+                // The icon leaves the tray before it is disposed, so no tray window outlives it.
+                notifyEB.Visible = false;
                 components.Dispose();
             }
             base.Dispose(disposing);

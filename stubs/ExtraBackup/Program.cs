@@ -55,6 +55,7 @@ ExtraBackup.exe -restore ID FOLDER OVERWRITE [ANSWER...]
             ExtraBackUpService service = (ExtraBackUpService)Activator.GetObject(typeof(ExtraBackUpService), "ipc://ExtraBackupService/ExtraBackupService");
             Program client = new Program(service, args.Skip(4));
             service.Subscribe(client);
+            Console.WriteLine("Connected to the service");
             try
             {
                 if (command == "-about")

@@ -25,7 +25,6 @@ namespace EnterpriseDT.Net.Ftp
 
     public class FTPFile
     {
-        public string Name { get; set; }
         public long Size { get; set; }
     }
 
@@ -94,7 +93,7 @@ namespace EnterpriseDT.Net.Ftp
 
         public FTPFile[] GetFileInfos(string remoteFile)
         {
-            return new[] { new FTPFile { Name = remoteFile, Size = client.GetFileSize(remoteFile) } };
+            return new[] { new FTPFile { Size = client.GetFileSize(remoteFile) } };
         }
 
         public void UploadFile(string localPath, string remoteFile)

@@ -216,7 +216,15 @@ namespace WindowsFormsApplication1
         {
             var taskId = (long)e.Argument;
             var t = new Task();
-            t.Load(taskId);
+            // A task file that cannot be read keeps the default delay. The task is still queued,
+            // and the worker reports why it cannot run.
+            try
+            {
+                t.Load(taskId);
+            }
+            catch (Exception)
+            {
+            }
             // TimeWorkFileSystemWatcher is in seconds, e.g. 30 gives a 30000 ms wait on the worker
             // thread.
             System.Threading.Thread.Sleep((int)t.TimeWorkFileSystemWatcher * 1000);
@@ -430,7 +438,7 @@ namespace WindowsFormsApplication1
                             // Sending is asynchronous. Its outcome is reported from
                             // cli_SendCompleted, while errors while building or starting the send
                             // are reported below.
-                            client.SendAsync(mail, null);
+                            client.SendAsync(mail, mail);
                            
                         }
                         catch (Exception ex)
@@ -454,6 +462,8 @@ namespace WindowsFormsApplication1
         //notify на выполнение сообщения
         void cli_SendCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
         {
+            ((System.Net.Mail.MailMessage)e.UserState).Dispose();
+            ((System.Net.Mail.SmtpClient)sender).Dispose();
             if (e.Error != null)
             {
                 NotifyInfo ni = new NotifyInfo();

@@ -92,10 +92,10 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                                 if (proc == (decimal)100)
                                     hundredSend = true;
 
-                                // A byte count past the archive size is taken as a finished
-                                // transfer, so an exception thrown after this point ends the loop
-                                // as a success.
-                                if (e.ByteCount > allSize)
+                                // A byte count that reaches the archive size is taken as a
+                                // finished transfer, so an exception thrown after this point ends
+                                // the loop as a success.
+                                if (e.ByteCount >= allSize)
                                     fileupload = true;
 
                                 // Only changes of more than one percent are reported, so at most
@@ -343,8 +343,9 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                             ftpClient.BytesTransferred += BTEH;
 
                             // A missing folder or file ends the restore with false and no retry,
-                            // since another attempt cannot find it.
-                            if (!ftpClient.DirectoryExists(Task.Settings.Task_destinationFTPPath))
+                            // since another attempt cannot find it. An empty path is the login
+                            // directory, as in the backup.
+                            if (!string.IsNullOrEmpty(Task.Settings.Task_destinationFTPPath) && !ftpClient.DirectoryExists(Task.Settings.Task_destinationFTPPath))
                             {
                                 OutPut.Write(new NotifyInfo
                                 {
@@ -356,7 +357,8 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                                 });
                                 return false;
                             }
-                            ftpClient.ChangeWorkingDirectory(Task.Settings.Task_destinationFTPPath);
+                            if (!string.IsNullOrEmpty(Task.Settings.Task_destinationFTPPath))
+                                ftpClient.ChangeWorkingDirectory(Task.Settings.Task_destinationFTPPath);
 
                             if (!ftpClient.Exists(zipFile))
                             {
@@ -563,7 +565,15 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
             ftp.Password = ftpPass;
             ftp.ServerPort = ftpPort;
             ftp.Timeout = 1000 * Task.Settings.Task_destinationFTPAdvProxiTimeout;
-            ftp.Connect();
+            try
+            {
+                ftp.Connect();
+            }
+            catch
+            {
+                ftp.Dispose();
+                throw;
+            }
             // The mode is set after Connect, so it applies to data transfers, not to the control
             // connection.
             if (Task.Settings.Task_destinationFTPPassive)
@@ -642,8 +652,9 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                             IsConnectionError = false;
 
                             // If the whole folder is gone, only a warning is sent and false
-                            // returned; the records are not marked as deleted.
-                            if (!ftpClient.DirectoryExists(Task.Settings.Task_destinationFTPPath))
+                            // returned; the records are not marked as deleted. An empty path is
+                            // the login directory.
+                            if (!string.IsNullOrEmpty(Task.Settings.Task_destinationFTPPath) && !ftpClient.DirectoryExists(Task.Settings.Task_destinationFTPPath))
                             {
                                 Res = false;
                                 OutPut.Write(new NotifyInfo
@@ -656,7 +667,8 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                                 });
                                 return Res;
                             }
-                            ftpClient.ChangeWorkingDirectory(Task.Settings.Task_destinationFTPPath);
+                            if (!string.IsNullOrEmpty(Task.Settings.Task_destinationFTPPath))
+                                ftpClient.ChangeWorkingDirectory(Task.Settings.Task_destinationFTPPath);
 
                             foreach (long id in NamesOnHardDrive.Keys)
                             {

@@ -53,6 +53,7 @@ namespace NORREMEX.ExtraBackup.Service.DataBase
             if (ActualVersion != null)
             {
                 string DBversion = Convert.ToString(ActualVersion.GetValue("Version"));
+                ActualVersion.Close();
 
                 // pokud registry obsahují aktuální verzi databáze, nebudeme kopírovat
                 // jinak  se vykoná CopyDataBase
@@ -70,6 +71,7 @@ namespace NORREMEX.ExtraBackup.Service.DataBase
                 // file is missing.
                 ActualVersion = Registry.CurrentUser.CreateSubKey(Settings.myRegKey + @"\Database\");
                 ActualVersion.SetValue ("Version", DB_Version);
+                ActualVersion.Close();
 
                 string sourceDB = AppDomain.CurrentDomain.BaseDirectory + @"DataBase\" + DB_FileName;
 

@@ -64,8 +64,8 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                 StateComplited = 0.00
             });
 
-            int LN = this.Task.Files.Count;
-            int SCN;
+            int fileCount = this.Task.Files.Count;
+            int folderCount;
             List<string> DirectoryList = new List<string>();
 
             foreach (FileData fd in this.Task.Files)
@@ -73,12 +73,12 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                 if (!DirectoryList.Contains(Path.GetDirectoryName(fd.Name)))
                     DirectoryList.Add(Path.GetDirectoryName(fd.Name));
             }
-            SCN = 0;
+            folderCount = 0;
             foreach (string sd in DirectoryList)
             {
-                string[] sss = sd.Split(Path.DirectorySeparatorChar);
+                string[] folderNames = sd.Split(Path.DirectorySeparatorChar);
 
-                SCN += sss.Length;
+                folderCount += folderNames.Length;
             }
 
             OutPut.Write(new NotifyInfo
@@ -91,11 +91,11 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
             });
 
 
-            bool bake = true;
+            bool backupIdentityOk = true;
 
             if (Task.Settings.CheckBackup)
             {
-                bake = Check_BackupIdentity();
+                backupIdentityOk = Check_BackupIdentity();
             }
  
             OutPut.Write(new NotifyInfo
@@ -104,17 +104,13 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                 Event = EBEvents.CompleteProcessFileToBackUp,
                 Type = EventType.message,
                 IsRestore = false,
-                Message = string.Format(Translator.Constant.Task_Generating_Filelist_Started, LN.ToString(), SCN.ToString())
+                Message = string.Format(Translator.Constant.Task_Generating_Filelist_Started, fileCount.ToString(), folderCount.ToString())
             });
  
 
-            if (bake == true)
+            if (backupIdentityOk)
             {
                 this.Task.Files = GetFilesToBackUp(this.Task.Files, this.Task.TaskID);
-            }
-            else
-            {
-                this.Task.Files = this.Task.Files;
             }
 
 
@@ -139,26 +135,26 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                 });
                 return true;
             }
-            LN = this.Task.Files.Count;
+            fileCount = this.Task.Files.Count;
 
             DirectoryList = new List<string>();
-            long SIZE = 0;
-            SCN = 0;
+            long sourceSize = 0;
+            folderCount = 0;
             foreach (FileData fd in this.Task.Files)
             {
                 if (!DirectoryList.Contains(Path.GetDirectoryName(fd.Name)))
                     DirectoryList.Add(Path.GetDirectoryName(fd.Name));
 
-                SIZE += fd.FileSize;
+                sourceSize += fd.FileSize;
             }
 
-            Task.Settings.SetSourceSize(SIZE); 
+            Task.Settings.SetSourceSize(sourceSize); 
 
             foreach (string sd in DirectoryList)
             {
-                string[] sss = sd.Split(Path.DirectorySeparatorChar);
+                string[] folderNames = sd.Split(Path.DirectorySeparatorChar);
 
-                SCN += sss.Length;
+                folderCount += folderNames.Length;
             }
 
             OutPut.Write(new NotifyInfo
@@ -167,7 +163,7 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                 Event = EBEvents.TaskProcessFileToBackUp,
                 Type = EventType.message,
                 IsRestore = false,
-                Message = string.Format(Translator.Constant.Task_Real_Stats, LN.ToString(), SCN.ToString())
+                Message = string.Format(Translator.Constant.Task_Real_Stats, fileCount.ToString(), folderCount.ToString())
             });
 
             using (var wi = new WindowsImpersonation(this.Task))
@@ -184,8 +180,8 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                         IsRestore = false,
                         Message = string.Format(Translator.Constant.Task_Writing_Data_Database)
                     });
-                    string backuoFileSettings = Task.Settings.Serialize();
-                    var backupFileID = DB_BackUpFiles.Insert(Task.BackUpFileName, Task.TaskID, backuoFileSettings);
+                    string backupFileSettings = Task.Settings.Serialize();
+                    var backupFileID = DB_BackUpFiles.Insert(Task.BackUpFileName, Task.TaskID, backupFileSettings);
 
                     DB_Files.InsertFiles(this.Task.Files, this.Task.TaskID, backupFileID);
                 }

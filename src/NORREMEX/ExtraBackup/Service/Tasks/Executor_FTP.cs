@@ -55,9 +55,9 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                 bool IsBreak = true;
                 bool fileupload = false;
 
-                // RetriesLeft counts up from zero, so the number of tries left is shown as
-                // ConnectRetries - RetriesLeft, for example 3, 2, 1 with three retries.
-                for (int RetriesLeft = 0; RetriesLeft < ConnectRetries; RetriesLeft++)
+                // Attempt counts up from zero, so the number of tries left is shown as
+                // ConnectRetries - Attempt, for example 3, 2, 1 with three retries.
+                for (int Attempt = 0; Attempt < ConnectRetries; Attempt++)
                 {
                     FTPConnection ftpClient = null;
 
@@ -77,8 +77,8 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
 
                             long allSize = zipSize;
                             bool hundredSend = false;
-                            decimal lastproc = 0;
-                            EnterpriseDT.Net.Ftp.BytesTransferredHandler BTEH = new EnterpriseDT.Net.Ftp.BytesTransferredHandler(delegate(Object o, BytesTransferredEventArgs e)
+                            decimal lastPercent = 0;
+                            EnterpriseDT.Net.Ftp.BytesTransferredHandler progressHandler = new EnterpriseDT.Net.Ftp.BytesTransferredHandler(delegate(Object o, BytesTransferredEventArgs e)
                             {
                                 // After 100 percent has been reported, later callbacks are
                                 // ignored.
@@ -87,9 +87,9 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
 
                                 // Worked example: 512 bytes of a 2048 byte archive gives 25
                                 // percent.
-                                decimal proc = ((decimal)e.ByteCount / (decimal)allSize) * 100;
+                                decimal percent = ((decimal)e.ByteCount / allSize) * 100;
 
-                                if (proc == (decimal)100)
+                                if (percent == 100)
                                     hundredSend = true;
 
                                 // A byte count that reaches the archive size is taken as a
@@ -100,21 +100,21 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
 
                                 // Only changes of more than one percent are reported, so at most
                                 // about a hundred progress events are sent per upload.
-                                if (proc - lastproc > 1)
+                                if (percent - lastPercent > 1)
                                 {
                                     OutPut.Write(new NotifyInfo
                                     {
                                         TaskID = Task.TaskID,
                                         Event = EBEvents.Task_Progress,
                                         Type = EventType.Information,
-                                        StateComplited = (double)proc,
-                                        Message = string.Format(Constant.Task_Copy_Uploading_Progress, proc.ToString("0.00"))
+                                        StateComplited = (double)percent,
+                                        Message = string.Format(Constant.Task_Copy_Uploading_Progress, percent.ToString("0.00"))
                                     });
-                                    lastproc = proc;
+                                    lastPercent = percent;
                                 }
                             });
 
-                            ftpClient.BytesTransferred += BTEH;
+                            ftpClient.BytesTransferred += progressHandler;
 
                             // With an empty path the file goes to the login directory; otherwise
                             // the folder is created on demand before changing into it.
@@ -172,7 +172,7 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                         }
                         else
                         {
-                            LogErrorAndWait(Task.Settings.Task_destinationFTPAddr, ConnectRetries - RetriesLeft);
+                            LogErrorAndWait(Task.Settings.Task_destinationFTPAddr, ConnectRetries - Attempt);
                         }
                     }
                     catch (Exception ex)
@@ -194,7 +194,7 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
 
                         if (IsConnectionError)
                         {
-                            LogErrorAndWait(Task.Settings.Task_destinationFTPAddr, ConnectRetries - RetriesLeft);
+                            LogErrorAndWait(Task.Settings.Task_destinationFTPAddr, ConnectRetries - Attempt);
                         }
                         else
                         {
@@ -220,7 +220,7 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                                 TaskID = Task.TaskID,
                                 Event = EBEvents.Task_Error,
                                 Type = EventType.Warning,
-                                Message = String.Format(Constant.Error_Upload_Retry, (ConnectRetries - RetriesLeft).ToString())
+                                Message = String.Format(Constant.Error_Upload_Retry, (ConnectRetries - Attempt).ToString())
                             });
                             Wait(Task.Settings.Task_destinationFTPAdvProxiPause);
                         }
@@ -291,7 +291,7 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                 bool IsConnectionError = true;
                 bool IsBreak = true;
 
-                for (int RetriesLeft = 0; RetriesLeft < ConnectRetries; RetriesLeft++)
+                for (int Attempt = 0; Attempt < ConnectRetries; Attempt++)
                 {
                     FTPConnection ftpClient = null;
                     try
@@ -312,20 +312,20 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                             // that report nothing.
                             long allSize = 0L;
                             bool hundredSend = false;
-                            decimal lastproc = 0;
-                            EnterpriseDT.Net.Ftp.BytesTransferredHandler BTEH = new EnterpriseDT.Net.Ftp.BytesTransferredHandler(delegate(Object sender, BytesTransferredEventArgs e)
+                            decimal lastPercent = 0;
+                            EnterpriseDT.Net.Ftp.BytesTransferredHandler progressHandler = new EnterpriseDT.Net.Ftp.BytesTransferredHandler(delegate(Object sender, BytesTransferredEventArgs e)
                             {
                                 if (hundredSend) return;
                                 if (allSize <= 0) return;
 
-                                decimal proc = ((decimal)e.ByteCount / (decimal)allSize) * 100;
+                                decimal percent = ((decimal)e.ByteCount / allSize) * 100;
 
-                                if (proc == (decimal)100)
+                                if (percent == 100)
                                     hundredSend = true;
 
                                 // Download progress is reported in half percent steps, finer than
                                 // the one percent steps of upload.
-                                if (proc - lastproc > 0.5M)
+                                if (percent - lastPercent > 0.5M)
                                 {
                                     OutPut.Write(new NORREMEX.ExtraBackup.Common.NotifyInfo
                                     {
@@ -333,14 +333,14 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                                         IsRestore = true,
                                         Event = NORREMEX.ExtraBackup.Common.EBEvents.Task_Progress,
                                         Type = NORREMEX.ExtraBackup.Common.EventType.Information,
-                                        StateComplited = (double)proc,
-                                        Message = string.Format(NORREMEX.ExtraBackup.Common.Translator.Constant.Task_Copy_Downloading_Progress, proc.ToString("0.00"))
+                                        StateComplited = (double)percent,
+                                        Message = string.Format(NORREMEX.ExtraBackup.Common.Translator.Constant.Task_Copy_Downloading_Progress, percent.ToString("0.00"))
                                     });
-                                    lastproc = proc;
+                                    lastPercent = percent;
                                 }
                             });
 
-                            ftpClient.BytesTransferred += BTEH;
+                            ftpClient.BytesTransferred += progressHandler;
 
                             // A missing folder or file ends the restore with false and no retry,
                             // since another attempt cannot find it. An empty path is the login
@@ -439,7 +439,7 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                         else
                         {
                             // This counts against the retry budget, as does a credential prompt.
-                            LogErrorAndWait(Task.Settings.Task_destinationFTPAddr, ConnectRetries - RetriesLeft);
+                            LogErrorAndWait(Task.Settings.Task_destinationFTPAddr, ConnectRetries - Attempt);
                         }
                     }
                     catch (Exception ex)
@@ -448,7 +448,7 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
 
                         if (IsConnectionError)
                         {
-                            LogErrorAndWait(Task.Settings.Task_destinationFTPAddr, ConnectRetries - RetriesLeft);
+                            LogErrorAndWait(Task.Settings.Task_destinationFTPAddr, ConnectRetries - Attempt);
                         }
                         else
                         {
@@ -470,7 +470,7 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                                 IsRestore = true,
                                 Event = EBEvents.Task_Error,
                                 Type = EventType.Warning,
-                                Message = String.Format(Constant.Error_Download_Retry, (ConnectRetries - RetriesLeft).ToString())
+                                Message = String.Format(Constant.Error_Download_Retry, (ConnectRetries - Attempt).ToString())
                             });
                             Wait(Task.Settings.Task_destinationFTPAdvProxiPause);
                         }
@@ -613,7 +613,7 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
         protected override bool Check_BackupIdentity()
         {
             bool Res = true;
-            Dictionary<long, string> NamesOnHardDrive = new Dictionary<long, string>();
+            Dictionary<long, string> NamesOnServer = new Dictionary<long, string>();
 
             using (FilesDataBaseDataSetTableAdapters.BackUpFilesTableAdapter TA_BackUpFiles = new FilesDataBaseDataSetTableAdapters.BackUpFilesTableAdapter(true))
             {
@@ -623,11 +623,11 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                 foreach (FilesDataBaseDataSet.BackUpFilesRow r in BackUpFiles.Rows)
                 {
                     if (!r.IsDeleted)
-                        NamesOnHardDrive.Add(r.ID, r.Name);
+                        NamesOnServer.Add(r.ID, r.Name);
                 }
 
                 // With no recorded backups there is nothing to check and no connection is made.
-                if (NamesOnHardDrive.Count == 0)
+                if (NamesOnServer.Count == 0)
                 {
                     return Res;
                 }
@@ -635,7 +635,7 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                 int ConnectRetries = Task.Settings.Task_destinationFTPAdvProxiNumberConnect;
                 bool IsConnectionError = true;
 
-                for (int RetriesLeft = 0; RetriesLeft < ConnectRetries; RetriesLeft++)
+                for (int Attempt = 0; Attempt < ConnectRetries; Attempt++)
                 {
                     FTPConnection ftpClient = null;
                     try
@@ -670,9 +670,9 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                             if (!string.IsNullOrEmpty(Task.Settings.Task_destinationFTPPath))
                                 ftpClient.ChangeWorkingDirectory(Task.Settings.Task_destinationFTPPath);
 
-                            foreach (long id in NamesOnHardDrive.Keys)
+                            foreach (long id in NamesOnServer.Keys)
                             {
-                                if (!ftpClient.Exists(NamesOnHardDrive[id]))
+                                if (!ftpClient.Exists(NamesOnServer[id]))
                                 {
                                     TA_BackUpFiles.UpdateDeleted(true, id);
 
@@ -683,7 +683,7 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                                         IsRestore = false,
                                         Event = EBEvents.Task_Error,
                                         Type = EventType.Warning,
-                                        Message = String.Format(Constant.Task_BI_File_Not_Found, NamesOnHardDrive[id])
+                                        Message = String.Format(Constant.Task_BI_File_Not_Found, NamesOnServer[id])
                                     });
                                 }
 
@@ -709,7 +709,7 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                         }
                         else
                         {
-                            LogErrorAndWait(Task.Settings.Task_destinationFTPAddr, ConnectRetries - RetriesLeft);
+                            LogErrorAndWait(Task.Settings.Task_destinationFTPAddr, ConnectRetries - Attempt);
                         }
                     }
                     catch (Exception ex)
@@ -718,7 +718,7 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
 
                         if (IsConnectionError)
                         {
-                            LogErrorAndWait(Task.Settings.Task_destinationFTPAddr, ConnectRetries - RetriesLeft);
+                            LogErrorAndWait(Task.Settings.Task_destinationFTPAddr, ConnectRetries - Attempt);
                         }
                         else
                         {
@@ -738,7 +738,7 @@ namespace NORREMEX.ExtraBackup.Service.Tasks
                                 TaskID = Task.TaskID,
                                 Event = EBEvents.Task_Error,
                                 Type = EventType.Warning,
-                                Message = String.Format(Constant.Error_Upload_Retry, (ConnectRetries - RetriesLeft).ToString())
+                                Message = String.Format(Constant.Error_Upload_Retry, (ConnectRetries - Attempt).ToString())
                             });
                             Wait(Task.Settings.Task_destinationFTPAdvProxiPause);
                         }

@@ -54,7 +54,7 @@ namespace NORREMEX.ExtraBackup.Service
 
                 if (NORREMEX.ExtraBackup.Common.Settings.settings == null)
                 {
-                    ((CommonLibrary.SettingsBase)new NORREMEX.ExtraBackup.Common.Settings()).Load();
+                    new NORREMEX.ExtraBackup.Common.Settings().Load();
                 }
 
                 NORREMEX.ExtraBackup.Common.Translator.LoadTranslationFromFile();
@@ -178,16 +178,16 @@ namespace NORREMEX.ExtraBackup.Service
             Console.WriteLine("Starting server!!!");
             System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider ServerFormatter = new System.Runtime.Remoting.Channels.BinaryServerFormatterSinkProvider();
             ServerFormatter.TypeFilterLevel = System.Runtime.Serialization.Formatters.TypeFilterLevel.Full;
-            var channel = NORREMEX.ExtraBackup.Common.Channels.RegisterChannel("ExtraBackupService");
+            NORREMEX.ExtraBackup.Common.Channels.RegisterChannel("ExtraBackupService");
             System.Runtime.Remoting.RemotingConfiguration.RegisterWellKnownServiceType(typeof(ExtraBackUpService), "ExtraBackupService", System.Runtime.Remoting.WellKnownObjectMode.Singleton);
             Console.WriteLine("Started server");
          }
         public static void SendTask(long taskID)
         {
-            var Tcp = new System.Runtime.Remoting.Channels.Ipc.IpcClientChannel();
-            System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(Tcp, false); //Registering the channel
-            ExtraBackUpService _HelloObject = (ExtraBackUpService)Activator.GetObject(typeof(ExtraBackUpService), "ipc://ExtraBackupService/ExtraBackupService"); //Instantiating the remote object and connecting to it
-            _HelloObject.ExecuteTask(taskID);
+            var channel = new System.Runtime.Remoting.Channels.Ipc.IpcClientChannel();
+            System.Runtime.Remoting.Channels.ChannelServices.RegisterChannel(channel, false); //Registering the channel
+            ExtraBackUpService service = (ExtraBackUpService)Activator.GetObject(typeof(ExtraBackUpService), "ipc://ExtraBackupService/ExtraBackupService"); //Instantiating the remote object and connecting to it
+            service.ExecuteTask(taskID);
         }
     }
 }

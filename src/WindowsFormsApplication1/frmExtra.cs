@@ -28,7 +28,7 @@ namespace WindowsFormsApplication1
         /// <summary>
         /// Cache of each watched task's expanded file list, keyed by task ID.
         /// </summary>
-        private List<WatherTask> watherTasks = new List<WatherTask>();
+        private List<WatcherTask> watcherTasks = new List<WatcherTask>();
         private bool _Animation;
         private int _AnimationIcoIndex;
         private List<NotifyInfo> _LogHistory;
@@ -39,7 +39,7 @@ namespace WindowsFormsApplication1
         /// Cached view of one watched task. Sources is the source-list text the file list was built
         /// from.
         /// </summary>
-        private class WatherTask
+        private class WatcherTask
         {
             public List<string> sourcesFiles = new List<string>();
             public string Sources = "";
@@ -71,16 +71,16 @@ namespace WindowsFormsApplication1
         /// Never returns null. When the ID is not cached it returns a fresh instance with TaskID 0,
         /// so callers test TaskID == 0 for "not cached".
         /// </summary>
-        private WatherTask isCashable(long TaskID)
+        private WatcherTask GetCachedWatcherTask(long TaskID)
         {
-            foreach (var item in watherTasks)
+            foreach (var item in watcherTasks)
             {
                 if (item.TaskID == TaskID)
                 {
                     return item;
                 }
             }
-           return new WatherTask();
+           return new WatcherTask();
         }
 
         /// <summary>
@@ -99,45 +99,45 @@ namespace WindowsFormsApplication1
                 {
                     if (!TaskIDs.Contains(item.ID))
                     {
-                        bool IsIsterTask = true;
+                        bool IsMatchingTask = true;
                         if (!(item.CheckFileSystemWatcher))
                         {
-                            IsIsterTask = false;
+                            IsMatchingTask = false;
                         }
                         if (item.TaskSourceList.Trim() == "")
                         {
-                            IsIsterTask = false;
+                            IsMatchingTask = false;
                         }
                         else
                         {
-                            IsIsterTask = false;
+                            IsMatchingTask = false;
                             var _sources = new List<string>();
                             // The file list is rebuilt only when the task's source-list text
                             // differs from the cached text. Otherwise the cached list and filters
                             // are reused.
-                            WatherTask _watherTask = isCashable(item.ID);
-                            if (_watherTask.TaskID == 0)
+                            WatcherTask _watcherTask = GetCachedWatcherTask(item.ID);
+                            if (_watcherTask.TaskID == 0)
                             {
-                                var task = new WatherTask();
+                                var task = new WatcherTask();
                                 task.sourcesFiles = item.GetFiles();
                                 task.TaskID = item.ID;
                                 task.Sources = item.TaskSourceList;
                                 task.filters = item.Filters;
-                                watherTasks.Add(task);
+                                watcherTasks.Add(task);
                                 _sources = task.sourcesFiles;
                             }
                             else
                             {
-                                if(_watherTask.Sources != item.TaskSourceList)
+                                if(_watcherTask.Sources != item.TaskSourceList)
                                 {
-                                    _watherTask.sourcesFiles = item.GetFiles();
-                                    _watherTask.Sources = item.TaskSourceList;
-                                    _watherTask.filters = item.Filters;
-                                    _sources = _watherTask.sourcesFiles ;
+                                    _watcherTask.sourcesFiles = item.GetFiles();
+                                    _watcherTask.Sources = item.TaskSourceList;
+                                    _watcherTask.filters = item.Filters;
+                                    _sources = _watcherTask.sourcesFiles ;
                                 }
                                 else
                                 {
-                                    _sources = _watherTask.sourcesFiles;
+                                    _sources = _watcherTask.sourcesFiles;
                                 }
                             }
                            
@@ -145,24 +145,24 @@ namespace WindowsFormsApplication1
                             // the source file's directory. The first hit is enough.
                             foreach (var src in _sources)
                             {
-                                var dictSource = new FileInfo(src).DirectoryName.ToLower();
-                                var dictChange = ea.FullPath.ToLower();
+                                var sourceDirectory = new FileInfo(src).DirectoryName.ToLower();
+                                var changedPath = ea.FullPath.ToLower();
                                 // An existing file is matched by its directory. A path that is not
                                 // an existing file, such as a deleted file or a folder, is matched
                                 // as a whole string.
                                 if (File.Exists(ea.FullPath))
                                 {
-                                    if (new FileInfo(dictChange).DirectoryName.Contains(dictSource))
+                                    if (new FileInfo(changedPath).DirectoryName.Contains(sourceDirectory))
                                     {
-                                        IsIsterTask = true;
+                                        IsMatchingTask = true;
                                         break;
                                     }
                                 }
                                 else
                                 {
-                                    if (dictChange.Contains(dictSource))
+                                    if (changedPath.Contains(sourceDirectory))
                                     {
-                                        IsIsterTask = true;
+                                        IsMatchingTask = true;
                                         break;
                                     }
                                 }
@@ -170,9 +170,9 @@ namespace WindowsFormsApplication1
                         }
                         if (TaskIDs.Contains(item.ID))
                         {
-                            IsIsterTask = false;
+                            IsMatchingTask = false;
                         }
-                        if (IsIsterTask)
+                        if (IsMatchingTask)
                         {
                             // The ID is recorded before the worker starts, so events during the
                             // delay do not start a second run of the same task.
@@ -227,7 +227,7 @@ namespace WindowsFormsApplication1
             }
             // TimeWorkFileSystemWatcher is in seconds, e.g. 30 gives a 30000 ms wait on the worker
             // thread.
-            System.Threading.Thread.Sleep((int)t.TimeWorkFileSystemWatcher * 1000);
+            System.Threading.Thread.Sleep(t.TimeWorkFileSystemWatcher * 1000);
             e.Result = taskId;
         }
         #endregion Constructors
@@ -248,22 +248,22 @@ namespace WindowsFormsApplication1
                     // An empty letter, label or serial number on the task matches any drive. Every
                     // non-empty one must equal the inserted drive's value. A task with only a
                     // label set runs for any drive letter carrying that label.
-                    bool IsIsterTask = true;
+                    bool IsMatchingTask = true;
 
                     if (item.DR_VolumeLetter != String.Empty && item.DR_VolumeLetter != ea.Letter)
                     {
-                        IsIsterTask = false;
+                        IsMatchingTask = false;
                     }
                     if (item.DR_VolumeLabel != String.Empty && item.DR_VolumeLabel != ea.Label)
                     {
-                        IsIsterTask = false;
+                        IsMatchingTask = false;
                     }
                     if (item.DR_VolumeSN != String.Empty && item.DR_VolumeSN != ea.SerialNumber)
                     {
-                        IsIsterTask = false;
+                        IsMatchingTask = false;
                     }
 
-                    if (IsIsterTask)
+                    if (IsMatchingTask)
                     {
                         OutPut.Write(new NotifyInfo()
                         {
